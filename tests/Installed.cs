@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Samples.Tests
+{
+	/// <summary>
+	/// A scratch copy of the stand-in samples, laid as their installer would lay it: the samples
+	/// tree in a folder of this test run and sdkInstallRoot in a Mono registry of its own.
+	/// </summary>
+	internal static class Installed
+	{
+		public static readonly string Root = Path.Combine(Path.GetTempPath(), "SetupTests" + System.Diagnostics.Process.GetCurrentProcess().Id);
+		public const string EnvironmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
+
+		static Installed()
+		{
+			// Read by Mono at the first registry access, which comes after this.
+			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+		}
+
+		/// <summary>
+		/// Lays a fresh copy of the samples, points sdkInstallRoot at it and clears NetSamplePath.
+		/// </summary>
+		public static void Reset()
+		{
+			if (Directory.Exists(Path.Combine(Root, "sdk")))
+				Directory.Delete(Path.Combine(Root, "sdk"), true);
+			Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples"), Path.Combine(Root, Path.Combine("sdk", "Samples")));
+			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\.NETFramework").SetValue("sdkInstallRoot", Path.Combine(Root, "sdk"));
+			Registry.LocalMachine.CreateSubKey(EnvironmentKey).DeleteValue("NetSamplePath", false);
+			Environment.SetEnvironmentVariable("NetSamplePath", null);
+		}
+
+		public static string File(string relativePath)
+		{
+			return Path.Combine(QuickStart.SamplesDirectory, relativePath);
+		}
+
+		public static string Log
+		{
+			get { return System.IO.File.ReadAllText(File("Setup/log.txt")); }
+		}
+
+		/// <summary>
+		/// Starts Setup.Main on a thread of its own, as the program starts, and waits for its
+		/// finish screen.
+		/// </summary>
+		public static Thread StartSetup(string[] args)
+		{
+			Setup.waitWindow = null;
+			Thread main = new Thread(new ParameterizedThreadStart(RunMain));
+			main.Start(args);
+			for (int i = 0; i < 600 && !(Setup.waitWindow != null && Setup.waitWindow.IsHandleCreated && Control("DoneButton").Visible); i++)
+				Thread.Sleep(100);
+			Assert.True(Control("DoneButton").Visible, "the finish screen shows");
+			return main;
+		}
+
+		public static Control Control(string name)
+		{
+			return (Control)typeof(WaitWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Setup.waitWindow);
+		}
+
+		/// <summary>
+		/// Clicks a button of the wait window on the window's own thread.
+		/// </summary>
+		public static void Click(string button)
+		{
+			Setup.waitWindow.Invoke(new MethodInvoker(((Button)Control(button)).PerformClick));
+		}
+
+		private static void RunMain(object args)
+		{
+			Setup.Main((string[])args);
+		}
+
+		private static void Copy(string from, string to)
+		{
+			Directory.CreateDirectory(to);
+			foreach (string file in Directory.GetFiles(from))
+				System.IO.File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+			foreach (string folder in Directory.GetDirectories(from))
+				Copy(folder, Path.Combine(to, Path.GetFileName(folder)));
+		}
+	}
+}
