@@ -179,6 +179,7 @@ namespace Samples
                 newChild.Properties["KeyType"][0] = "IIsWebVirtualDir";
                 newChild.Properties["EnableDirBrowsing"][0] = false;
                 newChild.Properties["AppFriendlyName"][0] = Name; 
+                newChild.Properties["Path"][0] = VRootPhysicalPath;
 				 
                 // set the windows authentication flag, default is 
 				// application protection (low) along with the authentication 
@@ -207,9 +208,6 @@ namespace Samples
 
                 // disable the QuickStart directory from outside access
                 if (Name.ToLower() == "quickstart") {
-					// Only the directory named "quickstart" (any case) gets a physical path set
-					// here; the others keep the default.
-					newChild.Properties["Path"][0] = VRootPhysicalPath;
                     IIsIPSecurity iipsec = new IIsIPSecurity(newChild);
                     iipsec.GrantByDefault = false;
                     ArrayList arlist = iipsec.IPGrant;
