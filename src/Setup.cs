@@ -56,7 +56,10 @@ namespace Samples
 			catch {
 				passed = false;
 			}
-			Finish(install, passed);
+			// A step that cannot find the samples' Setup folder has asked the program to exit,
+			// and that closed the window.
+			if (!waitWindow.IsDisposed)
+				Finish(install, passed);
 			windowThread.Join();
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Threading;
@@ -12,27 +13,45 @@ using Xunit;
 namespace Samples.Tests
 {
 	/// <summary>
-	/// A scratch copy of the stand-in samples, laid as their installer would lay it: the samples
-	/// tree in a folder of this test run and sdkInstallRoot in a Mono registry of its own.
+	/// A scratch copy of the stand-in samples and SQL Server, laid as their installers would lay
+	/// them: the samples tree and the SQL Server data in a folder of this test run, and their
+	/// registry values in a Mono registry of its own.
 	/// </summary>
 	internal static class Installed
 	{
 		public static readonly string Root = Path.Combine(Path.GetTempPath(), "SetupTests" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		public const string EnvironmentKey = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
+		public const string SqlSetupKey = @"SOFTWARE\Microsoft\Microsoft SQL Server\NetSDK\Setup";
+		public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
+		public static readonly string SqlData = Path.Combine(Root, Path.Combine("sql", "Data"));
 
 		static Installed()
 		{
 			// Read by Mono at the first registry access, which comes after this.
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+			// Read when SqlClient makes its integrated login token, here and in osql.
+			Environment.SetEnvironmentVariable("NTLM_USER_FILE", Path.Combine(Stubs, "ntlm_user"));
 		}
 
 		/// <summary>
-		/// Lays a fresh copy of the samples, points sdkInstallRoot at it and clears NetSamplePath.
+		/// Lays a fresh copy of the samples and an empty SQL Server catalog, writes their registry
+		/// values and clears NetSamplePath.
 		/// </summary>
 		public static void Reset()
 		{
 			if (Directory.Exists(Path.Combine(Root, "sdk")))
 				Directory.Delete(Path.Combine(Root, "sdk"), true);
+			// Connections kept from a stand-in server that an earlier test ended are dead.
+			SqlConnection.ClearAllPools();
+			if (Directory.Exists(SqlData))
+				Directory.Delete(SqlData, true);
+			Directory.CreateDirectory(SqlData);
+			RegistryKey sql = Registry.LocalMachine.CreateSubKey(SqlSetupKey);
+			sql.SetValue("SQLPath", Path.Combine(Stubs, "bin"));
+			sql.SetValue("SQLDataRoot", Path.GetDirectoryName(SqlData));
+			// Closing writes the key out for the stand-in server, which reads it at its start.
+			sql.Close();
+			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\80\Tools\ClientSetup").SetValue("SQLPath", Path.Combine(Stubs, "bin"));
 			Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Samples"), Path.Combine(Root, Path.Combine("sdk", "Samples")));
 			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\.NETFramework").SetValue("sdkInstallRoot", Path.Combine(Root, "sdk"));
 			Registry.LocalMachine.CreateSubKey(EnvironmentKey).DeleteValue("NetSamplePath", false);
@@ -44,6 +63,12 @@ namespace Samples.Tests
 			return Path.Combine(QuickStart.SamplesDirectory, relativePath);
 		}
 
+		public static string Catalog(string file)
+		{
+			string path = Path.Combine(SqlData, file);
+			return System.IO.File.Exists(path) ? System.IO.File.ReadAllText(path) : "";
+		}
+
 		public static string Log
 		{
 			get { return System.IO.File.ReadAllText(File("Setup/log.txt")); }
@@ -53,7 +78,7 @@ namespace Samples.Tests
 		/// Starts Setup.Main on a thread of its own, as the program starts, and waits for its
 		/// finish screen.
 		/// </summary>
-		public static Thread StartSetup(string[] args)
+		public static Thread RunSetup(string[] args)
 		{
 			Setup.waitWindow = null;
 			Thread main = new Thread(new ParameterizedThreadStart(RunMain));

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
@@ -16,12 +17,13 @@ namespace Samples.Tests
 		public void InstallConfiguresTheSamplesAndLaunchEndsTheProgram()
 		{
 			Installed.Reset();
-			Thread main = Installed.StartSetup(new string[0]);
+			Thread main = Installed.RunSetup(new string[0]);
 
 			string log = Installed.Log;
 			Assert.Contains(Tools.ReadResource("IIS_Detect_Fail"), log);
 			Assert.Contains(Tools.ReadResource("QS_Web_Config_Pass"), log);
 			Assert.Contains(Tools.ReadResource("QS_Register_Bat_Pass"), log);
+			Assert.Contains("member db_owner " + Environment.MachineName + "\\ASPNET", Installed.Catalog("SampleStore.mdf"));
 			Assert.Contains(QuickStart.QuickStartDirectory, File.ReadAllText(Installed.File("QuickStart/web.config")));
 			Assert.Equal(QuickStart.SamplesDirectory, Registry.LocalMachine.OpenSubKey(Installed.EnvironmentKey).GetValue("NetSamplePath"));
 			Assert.Equal(QuickStart.SamplesDirectory, File.ReadAllText(Installed.File("Setup/RegQS.ran")).Trim());
@@ -32,6 +34,9 @@ namespace Samples.Tests
 
 			Installed.Click("LaunchButton");
 			Assert.True(main.Join(10000), "the program ends");
+			// The program's process ends here; in this one the hidden window's finalizer would
+			// dispose it from another thread, later.
+			GC.SuppressFinalize(Setup.waitWindow);
 		}
 
 		[Fact]
@@ -41,7 +46,7 @@ namespace Samples.Tests
 			Tools.SetEnvironmentVariable("NetSamplePath", QuickStart.SamplesDirectory);
 			// Windows hands a program started after the install the machine's variables.
 			Environment.SetEnvironmentVariable("NetSamplePath", QuickStart.SamplesDirectory);
-			Thread main = Installed.StartSetup(new string[] {"/u"});
+			Thread main = Installed.RunSetup(new string[] {"/u"});
 
 			Assert.Null(Registry.LocalMachine.OpenSubKey(Installed.EnvironmentKey).GetValue("NetSamplePath"));
 			Assert.Contains(Tools.ReadResource("QS_NetSamplePath_Remove_Pass"), Installed.Log);
@@ -53,15 +58,16 @@ namespace Samples.Tests
 		}
 
 		[Fact]
-		public void WithoutSdkInstallRootSetupStillReachesItsFinish()
+		public void WithoutSdkInstallRootSetupStops()
 		{
 			Installed.Reset();
 			Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", true).DeleteValue("sdkInstallRoot");
-			Thread main = Installed.StartSetup(new string[0]);
+			// A process of its own: in this one, earlier runs' windows keep the exit from ending the
+			// window's thread.
+			Process setup = Process.Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe"));
 
-			Assert.Equal(Tools.ReadResource("Setup_Fail"), Installed.Control("TopLabel").Text);
-			Installed.Click("DoneButton");
-			Assert.True(main.Join(10000), "the program ends");
+			Assert.True(setup.WaitForExit(60000), "the program ends by itself");
+			Assert.Equal(0, setup.ExitCode);
 		}
 	}
 }
