@@ -61,13 +61,16 @@ namespace Samples.Tests
 		public void WithoutSdkInstallRootSetupStops()
 		{
 			Installed.Reset();
-			Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", true).DeleteValue("sdkInstallRoot");
+			using (RegistryKey netKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\.NETFramework", true)) {
+				netKey.DeleteValue("sdkInstallRoot");
+			}
 			// A process of its own: in this one, earlier runs' windows keep the exit from ending the
 			// window's thread.
 			Process setup = Process.Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Setup.exe"));
 
 			Assert.True(setup.WaitForExit(60000), "the program ends by itself");
 			Assert.Equal(0, setup.ExitCode);
+			Assert.DoesNotContain("SampleStore", Installed.Catalog("databases.txt"));
 		}
 	}
 }
