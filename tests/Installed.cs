@@ -76,14 +76,14 @@ namespace Samples.Tests
 
 		/// <summary>
 		/// Starts Setup.Main on a thread of its own, as the program starts, and waits for its
-		/// finish screen.
+		/// finish screen, whose last change gives the cursor back.
 		/// </summary>
 		public static Thread RunSetup(string[] args)
 		{
 			Setup.waitWindow = null;
 			Thread main = new Thread(new ParameterizedThreadStart(RunMain));
 			main.Start(args);
-			for (int i = 0; i < 600 && !(Setup.waitWindow != null && Setup.waitWindow.IsHandleCreated && Control("DoneButton").Visible); i++)
+			for (int i = 0; i < 600 && !(Setup.waitWindow != null && Setup.waitWindow.IsHandleCreated && Setup.waitWindow.Cursor == Cursors.Default); i++)
 				Thread.Sleep(100);
 			Assert.True(Control("DoneButton").Visible, "the finish screen shows");
 			return main;

@@ -370,9 +370,8 @@ namespace Samples.Stubs
 			/// </summary>
 			public void Error(int number, string message, int doneToken)
 			{
-				byte[] server = Encoding.Unicode.GetBytes(instanceName);
 				Byte(0xAA);
-				Short(4 + 1 + 1 + 2 + message.Length * 2 + 1 + server.Length + 1 + 4);
+				Short(4 + 1 + 1 + 2 + message.Length * 2 + 1 + instanceName.Length * 2 + 1 + 4);
 				Bytes(BitConverter.GetBytes(number));
 				Byte(1);
 				Byte(16);
