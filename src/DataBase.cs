@@ -218,6 +218,7 @@ namespace Samples
 					return false;
 				}
 				else{
+					k.Close();
 					Tools.Log("SQL_Detect_Pass");
 					return true;
 				}
@@ -291,7 +292,7 @@ namespace Samples
 				SQLExe = Tools.GetShortPathName(SQLExe);
 								string SamplesFolder = QuickStart.ShortSetupDirectory;
 				//Build the OSQL Command Arguments
-				string cmdLine = "-S (local)\\NetSDK -E -i " + SamplesFolder + "\\" + sqlScript;  
+				string cmdLine = "-S " + serverName + " -E -i " + SamplesFolder + "\\" + sqlScript;  
 
 				//Setup the process
 				ProcessStartInfo psi = new ProcessStartInfo (SQLExe + "\\osql.exe", cmdLine);                  
@@ -337,6 +338,7 @@ namespace Samples
 			{				
 				// Throws if SQLPath is absent; nothing in this method catches it.
 				string path = rk.GetValue("SQLPath").ToString();
+				rk.Close();
 				string strExeLoc = Path.Combine(path, "Binn");
 
 				// ensure there is a binary

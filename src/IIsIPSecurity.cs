@@ -55,13 +55,14 @@ namespace Samples {
 			entry = Entry;
 		
 			// invoke a method on the orginial DirectoryEntry to get the raw com object
-			IntPtr	iUnknown = Marshal.GetIUnknownForObject(entry.Invoke("GetEx", new object[] { "IPSecurity"}));
+			IntPtr	iUnknown = Marshal.GetIUnknownForObject(entry.Invoke("Get", new object[] { "IPSecurity"}));
 		
 			// get a Type instance off the COM class
 			iisIPSecurity = Type.GetTypeFromCLSID(new Guid("{F3287520-BBA3-11D0-9BDC-00A0C922E703}"));
 		
 			// bind the raw com object to the Type witch is callable from this class
 			ipSecurity = Marshal.GetTypedObjectForIUnknown(iUnknown, iisIPSecurity);
+			Marshal.Release(iUnknown);
 		}
 
 		/// <summary>

@@ -135,9 +135,8 @@ namespace Samples
 			}
 			catch (Exception e) {
 				Tools.Log("IIS_VRoot_Create_Global_Fail", e);
+				ret = false;
 			}
-			// An exception in the loop is logged, but ret keeps its last value, so it can still
-			// return true.
 			return ret;
 		}
 
@@ -225,6 +224,8 @@ namespace Samples
 				
                 newChild.CommitChanges();
                 newChild.CommitChanges();
+                newChild.Dispose();
+                iisroot.Dispose();
 				Tools.Log("IIS_VRoot_Create_Pass", VRootVirtualPath);
             }
             catch(Exception e) {
@@ -273,8 +274,9 @@ namespace Samples
 				// Read the default database file path
 				RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\NetSDK\Setup");			
 				// Throws if the NetSDK setup key is missing; the outer catch logs this and returns
-				// true, since ret is not cleared.
+				// false.
 				string path = System.IO.Path.Combine((string)rk.GetValue("SQLDataRoot"), "Data");
+				rk.Close();
 
 				// Add the OS user to the SQLServer logins Table
 				db.AddUserToSqlServer ();
@@ -305,7 +307,7 @@ namespace Samples
 						// has been deleted (Perhaps not intentionally) and we don't want to install 
 						// a new database over it.
 						if (!File.Exists(System.IO.Path.Combine(path, root.Current.GetAttribute("DefaultData", root.Current.NamespaceURI))) 
-							&& !File.Exists(System.IO.Path.Combine(path, root.Current.GetAttribute("DefaultData", root.Current.NamespaceURI))))
+							&& !File.Exists(System.IO.Path.Combine(path, root.Current.GetAttribute("DefaultLog", root.Current.NamespaceURI))))
 							ret = db.InstallDatabase (root.Current.GetAttribute("Script", root.Current.NamespaceURI)) && ret;
 						else {
 							Tools.Log("QS_Database_File_Exists", 
@@ -319,6 +321,7 @@ namespace Samples
 			}
 			catch (Exception e) {
 				Tools.Log("QS_Database_Global_Fail", e);
+				ret = false;
 			}
 			return ret;
 		}

@@ -33,7 +33,7 @@ namespace Samples
 		}
 		~WaitWindow()
 		{
-			Dispose();
+			Dispose(false);
 		}
 
 		public void ChangeStatusLabelText(string text)
@@ -221,7 +221,7 @@ namespace Samples
 
 		/// <summary>
 		/// Opens the URL box text through the shell's default handler. Errors are ignored, and the
-		/// window is hidden but not disposed.
+		/// window is hidden and disposed, as Done does.
 		/// </summary>
 		private void LaunchButton_Click(object sender, System.EventArgs e)
 		{
@@ -235,6 +235,7 @@ namespace Samples
 			{
 			}
 			this.Visible = false;
+			this.Dispose();
 		}
 
 		/// <summary>

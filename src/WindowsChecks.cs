@@ -3,10 +3,9 @@ using System;
 namespace Samples
 {
     /// <summary>
-    /// XP = 7 gives XP the same value as ASPNet; Win2kPro, Win2kSrv and Failed follow as 8, 9 and
-    /// 10.
+    /// XP follows ASPNet as 8; Win2kPro, Win2kSrv and Failed follow as 9, 10 and 11.
     /// </summary>
-    public enum	OperatingSystem {Win95 = 1, Win98, WinME, XPPersonal, WinNTSrv, WinNTWks, ASPNet, XP = 7, Win2kPro, Win2kSrv, Failed};
+    public enum	OperatingSystem {Win95 = 1, Win98, WinME, XPPersonal, WinNTSrv, WinNTWks, ASPNet, XP, Win2kPro, Win2kSrv, Failed};
 
 	internal enum PlatformId : uint
 	{

@@ -87,13 +87,15 @@ namespace Samples.Tests
 		}
 
 		[Fact]
-		public void SQLExistsNeedsTheInstanceKey()
+		public void SQLExistsAndTheDatabasesNeedTheInstanceKey()
 		{
 			Installed.Reset();
 			Registry.LocalMachine.DeleteSubKeyTree(Installed.SqlSetupKey);
 
 			Assert.False(new DataBase("(local)\\NetSDK").SQLExists());
 			Assert.Contains(Tools.ReadResource("SQL_Detect_Fail_0"), Installed.Log);
+			Assert.False(QuickStart.AddQuickStartDataBases(null));
+			Assert.Contains(Tools.ReadResource("QS_Database_Global_Fail"), Installed.Log);
 		}
 	}
 }

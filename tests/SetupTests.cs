@@ -34,9 +34,21 @@ namespace Samples.Tests
 
 			Installed.Click("LaunchButton");
 			Assert.True(main.Join(10000), "the program ends");
-			// The program's process ends here; in this one the hidden window's finalizer would
-			// dispose it from another thread, later.
-			GC.SuppressFinalize(Setup.waitWindow);
+		}
+
+		[Fact]
+		public void LaunchEndsTheWaitWindowOnItsOwn()
+		{
+			Setup.waitWindow = null;
+			Thread window = new Thread(new ThreadStart(WaitWindow.Start));
+			window.IsBackground = true;
+			window.Start();
+			for (int i = 0; i < 100 && !(Setup.waitWindow != null && Setup.waitWindow.IsHandleCreated); i++)
+				Thread.Sleep(100);
+			Setup.waitWindow.Invoke(new WaitWindow.ChangeVisibility(Setup.waitWindow.ChangeLaunchButtonVisibility), new object[1] {true});
+
+			Installed.Click("LaunchButton");
+			Assert.True(window.Join(10000), "Start returns");
 		}
 
 		[Fact]
