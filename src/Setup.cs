@@ -7,7 +7,7 @@ namespace Samples
 {
 	/// <summary>
 	/// The start of the setup program. The wait window runs on a thread of its own while the
-	/// setup work runs on the main thread; the program ends when the window is hidden.
+	/// setup work runs on the main thread; the program ends when the window closes.
 	/// </summary>
 	public sealed class Setup
 	{
@@ -41,9 +41,10 @@ namespace Samples
 		{
 			Thread windowThread = new Thread(new ThreadStart(WaitWindow.Start));
 			windowThread.Start();
-			while (waitWindow == null || !waitWindow.IsHandleCreated)
+			// Waits until the window is shown and has the focus: Mono runs this thread's calls to the
+			// window while it shows it, and a link made visible then breaks the window's first focus.
+			while (waitWindow == null || !waitWindow.IsHandleCreated || !waitWindow.Focused)
 				Thread.Sleep(100);
-			waitWindow.VisibleChanged += new EventHandler(WaitWindow_VisibleChanged);
 
 			bool install = args.Length == 0 || args[0].ToLower() != "/u";
 			bool passed;
@@ -121,15 +122,6 @@ namespace Samples
 				waitWindow.Invoke(new WaitWindow.ChangeVisibility(waitWindow.ChangeLaunchButtonVisibility), new object[1] {true});
 			}
 			waitWindow.Invoke(new WaitWindow.ChangeCursor(waitWindow.ChangeWindowCursor), new object[1] {Cursors.Default});
-		}
-
-		/// <summary>
-		/// Done and Launch hide the window; that ends its message loop, and so the program.
-		/// </summary>
-		private static void WaitWindow_VisibleChanged(object sender, EventArgs e)
-		{
-			if (!((Form)sender).Visible)
-				Application.ExitThread();
 		}
 	}
 }
