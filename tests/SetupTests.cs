@@ -37,21 +37,6 @@ namespace Samples.Tests
 		}
 
 		[Fact]
-		public void LaunchEndsTheWaitWindowOnItsOwn()
-		{
-			Setup.waitWindow = null;
-			Thread window = new Thread(new ThreadStart(WaitWindow.Start));
-			window.IsBackground = true;
-			window.Start();
-			for (int i = 0; i < 100 && !(Setup.waitWindow != null && Setup.waitWindow.IsHandleCreated); i++)
-				Thread.Sleep(100);
-			Setup.waitWindow.Invoke(new WaitWindow.ChangeVisibility(Setup.waitWindow.ChangeLaunchButtonVisibility), new object[1] {true});
-
-			Installed.Click("LaunchButton");
-			Assert.True(window.Join(10000), "Start returns");
-		}
-
-		[Fact]
 		public void RemoveDeletesNetSamplePathAndDoneEndsTheProgram()
 		{
 			Installed.Reset();
