@@ -127,7 +127,7 @@ namespace Samples
 			LogLabel.Text = Samples.Tools.ReadResource("Log_Label");
 			LogLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
 			LogLabel.Visible = false;
-			LogLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.linkLabel1_LinkClicked);
+			LogLabel.LinkClicked += new System.Windows.Forms.LinkLabelLinkClickedEventHandler(this.LogLabel_LinkClicked);
 
 			// Create top label.
 			TopLabel = new System.Windows.Forms.Label();
@@ -200,7 +200,7 @@ namespace Samples
 		/// Opens the log through the shell; any failure, such as a missing file, is silently
 		/// ignored.
 		/// </summary>
-		private void linkLabel1_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
+		private void LogLabel_LinkClicked(object sender, System.Windows.Forms.LinkLabelLinkClickedEventArgs e)
 		{
 			try
 			{
