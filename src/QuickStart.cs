@@ -58,7 +58,7 @@ namespace Samples
 			if (!IISExists())
 				return false;
 
-			bool bIISExists = true;
+			bool ret = true;
 			
 			try {
                 DirectoryEntry iisroot = new DirectoryEntry("IIS://localhost/w3svc/1/root");
@@ -70,9 +70,9 @@ namespace Samples
 			}
 			catch (Exception e) {
 				Tools.Log("IIS_VRoot_Remove_Fail", "QuickStart", e);
-				bIISExists = false;
+				ret = false;
 			}			
-			return bIISExists;
+			return ret;
 		}
 
         /// <summary>
