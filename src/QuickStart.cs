@@ -207,16 +207,16 @@ namespace Samples
 
                 // disable the QuickStart directory from outside access
                 if (Name.ToLower() == "quickstart") {
-                    IIsIPSecurity iipsec = new IIsIPSecurity(newChild);
-                    iipsec.GrantByDefault = false;
-                    ArrayList arlist = iipsec.IPGrant;
-                    string s1 = "127.0.0.1, 255.255.255.255";
+                    IIsIPSecurity ipSecurity = new IIsIPSecurity(newChild);
+                    ipSecurity.GrantByDefault = false;
+                    ArrayList ipGrant = ipSecurity.IPGrant;
+                    string loopback = "127.0.0.1, 255.255.255.255";
                     // Both spaced and unspaced forms are checked so a rerun does not add a
                     // duplicate entry.
-                    if (!arlist.Contains(s1) && !arlist.Contains(s1.Replace(" ","")))
-                        arlist.Add(s1);
-                    iipsec.IPGrant = arlist;
-                    iipsec.SetInfo();
+                    if (!ipGrant.Contains(loopback) && !ipGrant.Contains(loopback.Replace(" ","")))
+                        ipGrant.Add(loopback);
+                    ipSecurity.IPGrant = ipGrant;
+                    ipSecurity.SetInfo();
                 }
 
                 // Application Protection - LOW (IIS process)
