@@ -290,9 +290,9 @@ namespace Samples
 				// A short path keeps the spaces in the folder name out of the command line built
 				// below.
 				SQLExe = Tools.GetShortPathName(SQLExe);
-								string SamplesFolder = QuickStart.ShortSetupDirectory;
+				string SetupFolder = QuickStart.ShortSetupDirectory;
 				//Build the OSQL Command Arguments
-				string cmdLine = "-S " + serverName + " -E -i " + SamplesFolder + "\\" + sqlScript;  
+				string cmdLine = "-S " + serverName + " -E -i " + SetupFolder + "\\" + sqlScript;  
 
 				//Setup the process
 				ProcessStartInfo psi = new ProcessStartInfo (SQLExe + "\\osql.exe", cmdLine);                  
